@@ -1,0 +1,25 @@
+namespace TALDAREN.Data.Stressing;
+
+public readonly struct PathInfo
+{
+    public PathInfo(string rootPath, string dataPath, string structPath)
+    {
+        RootPath = rootPath;
+        DataPath = dataPath;
+        StructPath = structPath;
+    }
+
+    public string RootPath { get; }
+    public string DataPath { get; }
+    public string StructPath { get; }
+
+    /// <summary>
+    /// Builds nothing on disk. For example, root "/b" gives "/b/.data" and "/b/.struct".
+    /// </summary>
+    public static PathInfo CreateByRoot(string root)
+    {
+        string dataPath = Path.Combine(root, ".data");
+        string structPath = Path.Combine(root, ".struct");
+        return new PathInfo(root, dataPath, structPath);
+    }
+}
