@@ -18,9 +18,6 @@ using System.Threading.Tasks;
 
 namespace TALDAREN.Data.Stressing;
 
-public delegate void OnCleaned(TALDAREN.Project.Project project,IEnumerable<string> ids);
-public delegate void OnBackuped(TALDAREN.Project.Project project, string targetFile, IEnumerable<string> ids);
-public delegate void OnRestored(TALDAREN.Project.Project project, string targetFile, UnpackResult result);
 public class BackupRestoreHelper
 {
     private readonly IProjectAccessor _projectAccessor;
@@ -132,7 +129,7 @@ public class BackupRestoreHelper
         var config= provider.GetRequiredService<IDataRuntimeConfig>();
         foreach (var item in dataPackageFactories.Where(x=> ids.Contains(x.Id)))
         {
-            await item.CreateDataPackage(new ProjectIdentity(project.Info.Id, project.FilePath)).ClearAsync(provider);
+            await item.CreateDataPackage(new ProjectIdentity(project.Info.Id, project.FilePath), default).ClearAsync(provider);
         }
 
         Cleaned?.Invoke(project, ids);
@@ -286,7 +283,7 @@ public class BackupRestoreHelper
             Backuped?.Invoke(project, file, ids);
             return file;
         }
-        else if (packMode == PackMode.Directory)
+        else if (packMode == PackMode.Copy)
         {
             // Copies the temp tree over the output folder, overwriting files with the same names.
             foreach (var item in Directory.EnumerateFileSystemEntries(zipPath))

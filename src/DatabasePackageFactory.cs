@@ -46,7 +46,7 @@ public class DatabasePackageFactory : DataStore, IBackupPackageFactory
             var table = DatabaseHelper.SortTable(allTables);
             tableIdentities = table
                 .Select(x => new TableIdentity(dbName, x.Table.Name,
-                    BackupModeSelector?.Invoke(x.Table.Name) ?? BackupMode.Empty))
+                    BackupModeSelector?.Invoke(x.Table.Name) ?? BackupMode.Default))
                 .ToList();
         }
         catch (Exception e)

@@ -3,7 +3,6 @@ using Microsoft.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using InfluxDB.Client.Api.Domain;
 
 namespace TALDAREN.Data.Stressing;
 

@@ -9,6 +9,11 @@ namespace TALDAREN.Data.Stressing;
 partial class StressEventSource : EventSource
 {
    /// <summary>
+   /// The singleton that Diagnostics.Generator would add for GenerateSingleton.
+   /// </summary>
+   public static readonly StressEventSource Instance = new StressEventSource();
+
+   /// <summary>
    /// task id, target path
    /// </summary>
    [Event(1, Level = EventLevel.Informational, Keywords = Keywords.Backup)]

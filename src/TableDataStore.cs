@@ -302,7 +302,7 @@ public class TableDataStore : DataPackage
                         }
                         // Only Default mode reports the tables whose structure was restored as a
                         // separate operator.
-                        if (mode == RestoreMode.Default)
+                        if (mode == RestoreMode.DeleteStruct)
                         {
                             res.Operators.Add(new RestoreTableStructsOperator()
                             {
