@@ -108,7 +108,8 @@ public class BackupRestoreHelper
                 foreach (var item in serviceProvider.GetServices<IEFDataProvider>())
                 {
                     var migrationItem = datadesignModel.MigrationInfos.FirstOrDefault(x => x.ProviderName == item.ProviderName);
-                    if (migrationItem != null)
+                    // Records whose backup could not read them carry no items and are skipped.
+                    if (migrationItem != null && !migrationItem.HasException)
                     {
                         item.Restore(project.Info, migrationItem.Items);
                     }
@@ -378,6 +379,8 @@ public class BackupRestoreHelper
                 StressEventSource.Instance.CreatedTempDirectory(id, targetPath, dataDir);
                 var dataFolder = Path.Combine(dataDir, ".data");
                 var structFolder = Path.Combine(dataDir, ".struct");
+                Directory.CreateDirectory(dataFolder);
+                Directory.CreateDirectory(structFolder);
 
 
 
