@@ -156,15 +156,15 @@ public class TableDataStore : DataPackage
                         {
                             if (KnowsDbCode.IsMysql(config.GetCurrentProvider().Name))
                             {
-                                await connection.ExecuteAsync("SET FOREIGN_KEY_CHECKS = 1;", transaction: trans, commandTimeout: 0);
+                                await connection.ExecuteAsync("SET FOREIGN_KEY_CHECKS = 1;", commandTimeout: 0);
                             }
                             else if (KnowsDbCode.IsPostgreSql(config.GetCurrentProvider().Name))
                             {
-                                await connection.ExecuteAsync("SET session_replication_role = origin;", transaction: trans, commandTimeout: 0);
+                                await connection.ExecuteAsync("SET session_replication_role = origin;", commandTimeout: 0);
                             }
                             else if (KnowsDbCode.IsSqlServer(config.GetCurrentProvider().Name))
                             {
-                                await connection.ExecuteAsync("EXEC sp_msforeachtable 'ALTER TABLE ? WITH CHECK CHECK CONSTRAINT ALL';", transaction: trans, commandTimeout: 0);
+                                await connection.ExecuteAsync("EXEC sp_msforeachtable 'ALTER TABLE ? WITH CHECK CHECK CONSTRAINT ALL';", commandTimeout: 0);
                             }
                         }
                         catch (Exception e)
