@@ -291,7 +291,7 @@ partial class StressEventSource : EventSource
    /// Each keyword must be a single bit (1, 2, then 4, 8 and so on) so a listener can pick backup
    /// or restore events by mask. A value of 3 would select both sets.
    /// </summary>
-   internal static class Keywords
+   public static class Keywords
    {
       /// <summary>
       /// The values are cast from integers because EventKeywords is a flags enum over a 64-bit
