@@ -300,7 +300,7 @@ public class TableDataStore : DataPackage
                             }
                             structTableNames.Add(table.TableName);
                         }
-                        // Only Default mode reports the tables whose structure was restored as a
+                        // Only DeleteStruct mode reports the tables whose structure was restored as a
                         // separate operator.
                         if (mode == RestoreMode.DeleteStruct)
                         {
