@@ -6,7 +6,7 @@ using Ao.Stock.Querying;
 
 namespace Ao.Stock
 {
-    /// <summary>The current engine's services, looked up by type.</summary>
+    /// <summary>The current engine's services, looked up by type; a null one is never found.</summary>
     public class Intangible(params object[] values)
     {
         public T Get<T, TContext>(TContext? context = default) => values.OfType<T>().First();

@@ -72,7 +72,7 @@ namespace TALDAREN.DataPersistence.Data
                 _ when engineCode.IsSqlite() => (SqlType.SQLite, (ISQLDatabaseCreateAdapter?)null),
                 _ => throw new NotSupportedException(engineCode),
             };
-            CurrentIntangible = adapter == null ? new Intangible(sqlType) : new Intangible(sqlType, adapter);
+            CurrentIntangible = new Intangible(sqlType, adapter!);
         }
 
         public string EngineCode { get; }
