@@ -169,20 +169,23 @@ namespace TALDAREN.Data.Stressing
 
 				var wrap = config.GetMethodWrapper();
 
+				foreach (var item in strs)
+				{
+					// Plugin data (a .struct.sql beside a _project database) is rejected for
+					// versions before 2.4.0, and this check runs before anything is dropped.
+					if (item.EndsWith("_project") && System.IO.File.Exists(Path.Combine(Path.Combine(folder, item.Split('_')[1]),".struct.sql")) && System.Version.Parse(version) < System.Version.Parse("2.4.0"))
+					{
+						StressEventSource.Instance.RestoreVersionLowThan240(set, PathInfo.RootPath, project.Info.Id, version);
+						throw new Exception($"备份包含插件数据，不支持{version}版本的插件数据还原");
+					}
+				}
+
 				using (var conn = config.GetDbConnection())
 				{
 					await conn.OpenAsync();
 
 					foreach (var item in strs)
 					{
-						// Plugin data (a .struct.sql beside a _project database) is rejected for
-						// versions before 2.4.0, and this check runs before anything is dropped.
-						if (item.EndsWith("_project") && System.IO.File.Exists(Path.Combine(Path.Combine(folder, item.Split('_')[1]),".struct.sql")) && System.Version.Parse(version) < System.Version.Parse("2.4.0"))
-						{
-							StressEventSource.Instance.RestoreVersionLowThan240(set, PathInfo.RootPath, project.Info.Id, version);
-							throw new Exception($"备份包含插件数据，不支持{version}版本的插件数据还原");
-						}
-
 						// Drop failures are only logged, so a database that does not exist yet
 						// does not stop the restore.
 						var sql = $"DROP DATABASE {wrap.Quto(item)}";

@@ -144,6 +144,7 @@ public class RuleTests
     public async Task WholeStoreRestore_RefusesPluginDataBelowVersion240_BeforeDroppingAnything()
     {
         using var p = new TestProject("mysql");
+        var before = p.Snapshot();
         var root = Path.Combine(p.Dir, "bk");
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "data", "project")).FullName, ".struct.sql"), "CREATE TABLE x (id INT);");
         using (var project = new SqliteConnection($"Data Source={Path.Combine(p.Dir, "old.cmsproj")};Pooling=false"))
@@ -155,6 +156,7 @@ public class RuleTests
 #pragma warning restore CS0618
         Assert.False(new UnpackResult([result]).AllSucceed);
         Assert.Equal(["p"], p.Rows("_project", "SELECT * FROM plugins"));
+        Assert.Equal(before, p.Snapshot());
     }
 
     [Fact]
