@@ -90,7 +90,7 @@ public static class Server
                 if (target == null) return Results.NotFound(new JsonObject { ["message"] = $"bucket {bucket} not found" });
                 if (target.Groups.Count == 0)
                 {
-                    target.Groups.Add(new ShardGroup(store.NextId(), DateTime.UtcNow, [store.AddShard([])]));
+                    target.Groups.Add(new ShardGroup(store.NextId(), DateTime.UtcNow, [store.AddShard()]));
                 }
                 var shard = target.Groups[^1].Shards[^1];
                 store.Shards[shard] = [.. store.Shards[shard], .. lines, .. lines.LastOrDefault() == '\n' ? Array.Empty<byte>() : "\n"u8.ToArray()];
@@ -133,7 +133,7 @@ public static class Server
                     var shards = new List<int>();
                     foreach (var shard in group!["shards"]!.AsArray())
                     {
-                        var newId = store.AddShard([]);
+                        var newId = store.AddShard();
                         shards.Add(newId);
                         mappings.Add(new JsonObject { ["oldId"] = (int)shard!["id"]!, ["newId"] = newId });
                     }
@@ -239,10 +239,10 @@ public static class Server
             return bucket;
         }
 
-        public int AddShard(byte[] bytes)
+        public int AddShard()
         {
             var id = NextId();
-            Shards[id] = bytes;
+            Shards[id] = [];
             return id;
         }
     }

@@ -29,7 +29,6 @@ namespace Ao.Stock.Querying
         public static readonly DefaultMethodWrapper MySql = new("`", "`", true, "X'", "'");
         public static readonly DefaultMethodWrapper PostgreSql = new("\"", "\"", false, "'\\x", "'");
         public static readonly DefaultMethodWrapper Sqlite = new("\"", "\"", true, "X'", "'");
-        public static readonly DefaultMethodWrapper SqlServer = new("[", "]", true, "0x", "");
 
         public string Quto(string name) => open + name + close;
 
