@@ -41,13 +41,16 @@ namespace TALDAREN.Data.Stressing
 					var source = data[i];
 					var value = MethodWrapper.WrapValue(source);
 
-					// Only MySql treats backslash as an escape, so only there is it doubled.
-					if (MethodWrapper == DefaultMethodWrapper.MySql)
+					// MySql treats backslash as an escape, and so does the E'' string that PostgreSql
+					// gets for a value with a line break; only there is it doubled.
+					var escapeString = MethodWrapper == DefaultMethodWrapper.PostgreSql && value.IndexOfAny(['\r', '\n']) >= 0;
+					if (MethodWrapper == DefaultMethodWrapper.MySql || escapeString)
 					{
 						value = value.Replace("\\", @"\\");
 					}
 
-					value = value.Replace("\n", @"\n");
+					// Line breaks are escaped, as the data script is replayed one line per command.
+					value = value.Replace("\r", @"\r").Replace("\n", @"\n");
 
 					// Quotes inside a quoted literal are doubled, so 'it's' becomes 'it''s';
 					// values shorter than three characters are left alone.
@@ -55,6 +58,11 @@ namespace TALDAREN.Data.Stressing
 					{
 						var trimStr = value.Substring(1, value.Length - 2);
 						value = "'" + trimStr.Replace("'", @"''") + "'";
+					}
+
+					if (escapeString)
+					{
+						value = "E" + value;
 					}
 
 					Writer.Write(value);

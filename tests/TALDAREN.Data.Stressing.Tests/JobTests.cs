@@ -76,7 +76,7 @@ public class JobTests
             var result = await p.Helper.UnpackAsync(archive, false, p.Project, p.Provider, UnPackInput.Zip, RestoreMode.DeleteStruct);
             Assert.Same(result, restored);
             Assert.True(result.AllSucceed);
-            Assert.Equal(p.Restored(before), p.Snapshot());
+            Assert.Equal(before, p.Snapshot());
             var tables = result.Items.Single(x => x.Id == "runtime").Operators.OfType<RestoreTablesOperator>().Last();
             Assert.Equal((2, 2, 2), (tables.TableDataCount["users"], tables.TableDataCount["orders"], tables.TableDataCount["nodes"]));
         }

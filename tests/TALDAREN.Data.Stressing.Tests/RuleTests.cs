@@ -160,12 +160,12 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task InsertScripts_DoubleQuotes_EscapeNewlines_AndBackslashesOnMySqlOnly()
+    public async Task InsertScripts_DoubleQuotes_EscapeLineBreaks_AndBackslashesOnMySqlAndInPostgreSqlEStrings()
     {
         var table = new DataTable();
         table.Columns.Add("a", typeof(string));
         table.Columns.Add("b", typeof(int));
-        table.Rows.Add("it's a\\b\nc", 1);
+        table.Rows.Add("it's a\\b\r\nc", 1);
         table.Rows.Add(DBNull.Value, 2);
         async Task<string> Script(IMethodWrapper wrapper)
         {
@@ -173,8 +173,8 @@ public class RuleTests
             await new DirectDelegateSQLBackup(wrapper, "t", writer).ConvertAsync(table.CreateDataReader());
             return writer.ToString();
         }
-        Assert.Equal("INSERT INTO `t`(`a`,`b`) VALUES ('it''s a\\\\b\\nc',1),(NULL,2);" + Environment.NewLine, await Script(DefaultMethodWrapper.MySql));
-        Assert.Equal("INSERT INTO \"t\"(\"a\",\"b\") VALUES ('it''s a\\b\\nc',1),(NULL,2);" + Environment.NewLine, await Script(DefaultMethodWrapper.PostgreSql));
+        Assert.Equal("INSERT INTO `t`(`a`,`b`) VALUES ('it''s a\\\\b\\r\\nc',1),(NULL,2);" + Environment.NewLine, await Script(DefaultMethodWrapper.MySql));
+        Assert.Equal("INSERT INTO \"t\"(\"a\",\"b\") VALUES (E'it''s a\\\\b\\r\\nc',1),(NULL,2);" + Environment.NewLine, await Script(DefaultMethodWrapper.PostgreSql));
     }
 
     private static DatabaseTable Table(string name, params string[] references)

@@ -25,7 +25,7 @@ public sealed class TestProject : IDisposable
         ["postgresql"] = "Host=127.0.0.1;Port=5432;Username=taldaren;Password=taldaren",
     };
 
-    public const string Note = "back\\slash, it's\nnext line";
+    public const string Note = "back\\slash, it's\r\nnext line";
 
     public TestProject(string engine, bool schema = true, string? influx = null)
     {
@@ -94,10 +94,6 @@ public sealed class TestProject : IDisposable
     public List<string> Snapshot() =>
         Rows("_runtime", "SELECT * FROM users ORDER BY id").Concat(Rows("_runtime", "SELECT * FROM orders ORDER BY id"))
             .Concat(Rows("_runtime", "SELECT * FROM nodes ORDER BY id")).Concat(Rows("_data", "SELECT * FROM settings")).ToList();
-
-    /// <summary>The snapshot as a restore gives it back: PostgreSQL keeps the escaped newline as written.</summary>
-    public List<string> Restored(List<string> snapshot) =>
-        Engine == "postgresql" ? snapshot.Select(x => x.Replace("\n", "\\n")).ToList() : snapshot;
 
     public DbConnection Open(string tail)
     {
