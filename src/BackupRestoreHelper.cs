@@ -80,7 +80,7 @@ public class BackupRestoreHelper
         // applied.
         if (datadesignModel.IncludePackageIds == null)
         {
-            await this.UnpackFilesAsync(tempPath, serviceProvider);
+            items.Add(await this.UnpackFilesAsync(tempPath, serviceProvider));
         }
         else
         {
@@ -423,7 +423,7 @@ public class BackupRestoreHelper
         
     }
     [Obsolete]
-    public Task UnpackFilesAsync(string sourcePath, IServiceProvider serviceProvider)
+    public Task<RestoreResultItem> UnpackFilesAsync(string sourcePath, IServiceProvider serviceProvider)
     {
         return new FullDataStore("____full____", "full", new PathInfo(sourcePath, sourcePath, sourcePath)).RestoreAsync(serviceProvider);
     }

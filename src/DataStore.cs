@@ -152,7 +152,7 @@ namespace TALDAREN.Data.Stressing
 
         public static async Task RestoreAsync(string tableName, Stream structStream, Stream dataStream, System.Data.Common.DbConnection connection, IDataRuntimeConfig _dataRuntimeConfig, ILogger logger, bool onlyStruct = false)
         {
-            // If the connection cannot be opened the restore silently does nothing for this table.
+            // If the connection cannot be opened the restore of this table fails.
             if (connection.State != System.Data.ConnectionState.Open)
             {
                 try
@@ -161,7 +161,7 @@ namespace TALDAREN.Data.Stressing
                 }
                 catch (Exception)
                 {
-                    return;
+                    throw;
                 }
             }
 
@@ -262,7 +262,7 @@ namespace TALDAREN.Data.Stressing
         internal static async Task<int> PagingExecuteNonQueryAsync(DbConnection connection, StreamReader sql, int timeout, ILogger logger)
         {
             // Setting the TALDAREN_SQL_ERR environment variable to "1" turns the showError flag
-            // on.
+            // on, so that a failing line throws instead of being only logged.
             bool showError = Environment.GetEnvironmentVariable("TALDAREN_SQL_ERR") == "1";
             int count = 0;
 
@@ -342,7 +342,7 @@ namespace TALDAREN.Data.Stressing
             var adapter = dataRuntimeConfig.CurrentIntangible.Get<ISQLDatabaseCreateAdapter, int>();
 
             // PostgreSQL sequences are collected once so each table's struct script can drop the
-            // sequences whose names start with that table name before recreating it.
+            // sequences named after its columns (table_column_seq) before recreating it.
             List<string> sequenes = new List<string>();
             if (sqlType == SqlType.PostgreSql)
             {
@@ -373,7 +373,7 @@ namespace TALDAREN.Data.Stressing
                         tableGenerator.IncludeSchema = false;
                         structWriter.WriteLine("-- Drop table " + tb.Name);
                         structWriter.WriteLine(adapter.GenericDropTableIfExistsSql(tb.Name));
-                        foreach (var sequene in sequenes.Where(sequene => sequene.StartsWith(tb.Name, StringComparison.OrdinalIgnoreCase)).ToList())
+                        foreach (var sequene in sequenes.Where(sequene => tb.Columns.Any(x => string.Equals(sequene, tb.Name + "_" + x.Name + "_seq", StringComparison.OrdinalIgnoreCase))).ToList())
                         {
                             structWriter.WriteLine("DROP SEQUENCE IF EXISTS \"" + sequene + "\";");
                         }
@@ -490,6 +490,10 @@ namespace TALDAREN.Data.Stressing
                 catch (Exception ex)
                 {
                     logger.LogError(ex, sql);
+                    if (showError)
+                    {
+                        throw;
+                    }
                     return 0;
                 }
             }

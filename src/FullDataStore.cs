@@ -168,6 +168,8 @@ namespace TALDAREN.Data.Stressing
 				}
 
 				var wrap = config.GetMethodWrapper();
+				// A database that cannot be opened is skipped, and the result then reports failure.
+				var openFailed = false;
 
 				foreach (var item in strs)
 				{
@@ -231,6 +233,7 @@ namespace TALDAREN.Data.Stressing
 						catch (Exception err)
 						{
 							StressEventSource.Instance.OpenConnectionFail(set, PathInfo.RootPath, item, err.ToString());
+							openFailed = true;
 							continue;
 						}
 						var dir = Path.Combine(folder, item.Split('_')[1]);
@@ -310,7 +313,7 @@ namespace TALDAREN.Data.Stressing
 					{
 						new RestoreOneOperator
 						{
-							Succeed = true,
+							Succeed = !openFailed,
 							OperatorName = "Restore full data"
 						}
 					}

@@ -64,6 +64,8 @@ public class JobTests
     public async Task Job3_Restore_FromArchive_BringsChangedRowsBack(string engine)
     {
         using var p = new TestProject(engine);
+        // Its name begins that of users, whose PostgreSQL sequence is users_id_seq.
+        p.Execute("_runtime", $"CREATE TABLE {p.Q("user")} (id INT)");
         var before = p.Snapshot();
         var archive = await p.Helper.PackAsync(p.Dir, p.AllIds, p.Project, p.Provider, PackMode.Zip);
         p.Execute("_runtime", "DELETE FROM orders; UPDATE users SET name = 'changed'; DELETE FROM nodes WHERE id = 2");
@@ -214,9 +216,13 @@ public class JobTests
         File.WriteAllText(Path.Combine(runtime, ".struct.sql"), "CREATE TABLE items (id INT PRIMARY KEY, name VARCHAR(20));");
         File.WriteAllText(Path.Combine(runtime, ".data.sql"), "-- items\nINSERT INTO items VALUES (1, 'a'), (2, 'b');\n");
         File.WriteAllText(Path.Combine(root, "data.design"), "{\"BackupVersion\":\"V1\"}");
-        await p.Helper.UnpackAsync(root, false, p.Project, p.Provider, UnPackInput.Folder, RestoreMode.DeleteStruct);
+        Task<UnpackResult> Restore() => p.Helper.UnpackAsync(root, false, p.Project, p.Provider, UnPackInput.Folder, RestoreMode.DeleteStruct);
+        Assert.True((await Restore()).AllSucceed);
         Assert.Equal(["1|a", "2|b"], p.Rows("_runtime", "SELECT * FROM items ORDER BY id"));
         Assert.Empty(p.Rows("_runtime", "SHOW TABLES LIKE 'users'"));
+
+        File.WriteAllText(Path.Combine(runtime, ".struct.sql"), "CREATE TABLE items (id INT PRIMARY KEY,);");
+        Assert.False((await Restore()).AllSucceed);
     }
 
     [Fact]
