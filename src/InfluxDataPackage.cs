@@ -83,17 +83,24 @@ namespace TALDAREN.Data.Stressing
 
 		public override async Task ClearAsync(IServiceProvider provider)
 		{
-			// Timing data collection is closed while the bucket is deleted, then started again.
+			// Timing data collection is closed while the bucket is deleted, then started again,
+			// also when the delete fails.
 			var varService = provider.GetRequiredService<VariableTimingDataServiceBox>();
 			varService.Close();
-			using (var scope = ServiceScopeFactory.CreateScope())
+			try
 			{
-				using (var res = GetOperator(scope.ServiceProvider))
+				using (var scope = ServiceScopeFactory.CreateScope())
 				{
-					await res.DeleteAsync(ProjectId);
+					using (var res = GetOperator(scope.ServiceProvider))
+					{
+						await res.DeleteAsync(ProjectId);
+					}
 				}
 			}
-			varService.Init(ProjectId, provider);
+			finally
+			{
+				varService.Init(ProjectId, provider);
+			}
 		}
 
 		public override async Task<RestoreResultItem> RestoreAsync(IServiceProvider provider)
@@ -112,6 +119,7 @@ namespace TALDAREN.Data.Stressing
 					var logger = scope.ServiceProvider.GetRequiredService<ILogger<InfluxDataPackage>>();
 					// A temporary bucket is the project id plus four random hex characters.
 					string newBk = ProjectId + Guid.NewGuid().ToString("N").Substring(0, 4);
+					var liveDeleted = false;
 
 					try
 					{
@@ -129,6 +137,7 @@ namespace TALDAREN.Data.Stressing
 							// deleted and replaced only after the restore has worked.
 							await res.RestoreAsync(GetPath(), ProjectId, null, newBk);
 							await res.DeleteAsync(ProjectId);
+							liveDeleted = true;
 							await res.RenameAsync(newBk, ProjectId);
 						}
 
@@ -151,9 +160,13 @@ namespace TALDAREN.Data.Stressing
 						logger.LogError(err, "Fail to restore influxdb");
 						try
 						{
-							// Cleanup removes the temporary bucket; a failure here is only logged,
-							// so the result is still returned.
-							await res.DeleteAsync(newBk);
+							// Cleanup removes the temporary bucket, unless the live bucket is
+							// already deleted and it holds the only copy; a failure here is only
+							// logged, so the result is still returned.
+							if (!liveDeleted)
+							{
+								await res.DeleteAsync(newBk);
+							}
 						}
 						catch (Exception err2)
 						{

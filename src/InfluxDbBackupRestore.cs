@@ -254,8 +254,9 @@ public class InfluxDbBackupRestore(HttpClient client, string org, InfluxDB.Clien
             var results = new List<ShardResult>();
             foreach (var item in info.RetentionPolicies.SelectMany(x => x.ShardGroups.SelectMany(y => y.Shards)))
             {
-                // Each response is kept open inside a ShardResult, and the caller disposes it.
-                var re = await Client.GetAsync($"/api/v2/backup/shards/{item.Id}");
+                // Each response is kept open inside a ShardResult, unbuffered so that a shard is
+                // streamed to its file, and the caller disposes it.
+                var re = await Client.GetAsync($"/api/v2/backup/shards/{item.Id}", HttpCompletionOption.ResponseHeadersRead);
                 results.Add(new ShardResult(item.Id!.Value, re));
             }
 
@@ -289,8 +290,10 @@ public class InfluxDbBackupRestore(HttpClient client, string org, InfluxDB.Clien
                     continue;
                 }
 
-                // FileMode.Create overwrites an existing file with the same name.
+                // FileMode.Create overwrites an existing file with the same name. The part is
+                // rewound, as an earlier call may have read it to its end.
                 using var fs = File.Open(filePath, FileMode.Create);
+                item.Value.Seek(0, SeekOrigin.Begin);
                 await item.Value.CopyToAsync(fs);
             }
 
@@ -298,12 +301,16 @@ public class InfluxDbBackupRestore(HttpClient client, string org, InfluxDB.Clien
 
             foreach (var item in shards)
             {
-                // Shard files are named by their old shard id, e.g. shard 12 becomes ".12".
-                // Restore looks them up by ShardMapping.OldId.
-                var name = $".{item.Id}";
-                var filePath = Path.Combine(path, nameConfig?.Invoke(name) ?? name);
-                using var fs = File.Open(filePath, FileMode.Create);
-                await item.Content.Content.CopyToAsync(fs);
+                // Each shard response is disposed once its file is written.
+                using (item)
+                {
+                    // Shard files are named by their old shard id, e.g. shard 12 becomes ".12".
+                    // Restore looks them up by ShardMapping.OldId.
+                    var name = $".{item.Id}";
+                    var filePath = Path.Combine(path, nameConfig?.Invoke(name) ?? name);
+                    using var fs = File.Open(filePath, FileMode.Create);
+                    await item.Content.Content.CopyToAsync(fs);
+                }
             }
         }
 
@@ -321,8 +328,8 @@ public class InfluxDbBackupRestore(HttpClient client, string org, InfluxDB.Clien
             };
 
         /// <summary>
-        /// This disposes only the metadata response. The buffered part streams and ShardResult
-        /// responses are not disposed here.
+        /// This disposes only the metadata response. The buffered part streams are not disposed
+        /// here, and ShardResult responses are disposed by SaveToFolderAsync.
         /// </summary>
         public void Dispose() => Message.Dispose();
     }

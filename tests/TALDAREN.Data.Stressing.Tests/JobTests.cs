@@ -151,10 +151,27 @@ public class JobTests
             x => x.GetProperty("name").GetString() == p.Id);
         Assert.Equal("m v=1 1\n", Shard(await p.Helper.PackAsync(Path.Combine(p.Dir, "c"), ["influx"], p.Project, p.Provider, PackMode.Copy)));
 
+        // One backup result saved twice writes the same metadata both times.
+        using (var influx = new InfluxDbBackupRestore(new HttpClient { BaseAddress = http.BaseAddress, DefaultRequestHeaders = { Authorization = http.DefaultRequestHeaders.Authorization } }, "taldaren", null!))
+        using (var backupResult = await influx.BackupAsync())
+        {
+            var folders = new[] { "d", "e" }.Select(x => Directory.CreateDirectory(Path.Combine(p.Dir, x)).FullName).ToList();
+            foreach (var folder in folders)
+            {
+                await backupResult.SaveToFolderAsync(folder, p.Id);
+            }
+            Assert.NotEmpty(File.ReadAllText(Path.Combine(folders[0], ".bolt")));
+            Assert.Equal(File.ReadAllText(Path.Combine(folders[0], ".bolt")), File.ReadAllText(Path.Combine(folders[1], ".bolt")));
+        }
+
         await p.Helper.ClearAsync(["influx"], p.Project, p.Provider);
         Assert.DoesNotContain(p.Id, await http.GetStringAsync("/api/v2/buckets"));
         var timing = p.Provider.GetRequiredService<VariableTimingDataServiceBox>();
         Assert.Equal((true, p.Id), (timing.IsRunning, timing.ProjectId));
+
+        await server.StopAsync();
+        await Assert.ThrowsAnyAsync<HttpRequestException>(() => p.Helper.ClearAsync(["influx"], p.Project, p.Provider));
+        Assert.True(timing.IsRunning);
     }
 
     private static IEnumerable<string> InfluxFiles(string backup) =>
