@@ -44,6 +44,7 @@ public class BackupRestoreHelper
     public async Task<UnpackResult> UnpackAsync(string sourceFilePath, bool overwriteInfo, TALDAREN.Project.Project project, IServiceProvider serviceProvider, UnPackInput input, RestoreMode restoreMode, Predicate<string> filter = null)
     {
         var tempPath = sourceFilePath;
+        string? extractPath = null;
         List<RestoreResultItem> items = new List<RestoreResultItem>();
         if (input == UnPackInput.Zip)
         {
@@ -51,8 +52,8 @@ public class BackupRestoreHelper
             // The extension check is case-sensitive, so ".CMSBAK" is rejected.
             if (Path.GetExtension(sourceFilePath) != ".cmsbak") throw new ArgumentException(Path.GetExtension(sourceFilePath) + " is invalid");
             // Each restore extracts into a fresh temp folder under the system temp path, which is
-            // left in place afterwards.
-            tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            // deleted when the restore returns.
+            tempPath = extractPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(tempPath);
             ZipFile.ExtractToDirectory(sourceFilePath, tempPath);
         }
@@ -115,6 +116,10 @@ public class BackupRestoreHelper
                     }
                 }
             }
+        }
+        if (extractPath != null)
+        {
+            Directory.Delete(extractPath, true);
         }
         var result1 = new UnpackResult(items);
         Restored?.Invoke(project, sourceFilePath, result1);
@@ -279,7 +284,7 @@ public class BackupRestoreHelper
             // Demo_20240105093000.cmsbak; a backup within the same second hits an existing file.
             var file = Path.Combine(outputPath, $"{project.Name}_{DateTime.Now:yyyyMMddHHmmss}{".cmsbak"}");
             ZipFile.CreateFromDirectory(zipPath, file, CompressionLevel.Fastest, false);
-            // Only the zip mode deletes its temp folder; directory mode leaves it behind.
+            // The temp folder is deleted in both modes once its files are in place.
             Directory.Delete(zipPath, true);
             Backuped?.Invoke(project, file, ids);
             return file;
@@ -298,6 +303,7 @@ public class BackupRestoreHelper
                     File.Copy(item, Path.Combine(outputPath, Path.GetFileName(item)), true);
                 }
             }
+            Directory.Delete(zipPath, true);
             Backuped?.Invoke(project, outputPath, ids);
             return outputPath;
         }

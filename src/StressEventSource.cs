@@ -73,11 +73,9 @@ partial class StressEventSource : EventSource
    /// <summary>
    /// task id, target path, database name, exception
    /// </summary>
-   [Event(7, Level = EventLevel.Informational, Keywords = Keywords.Backup)]
+   [Event(7, Level = EventLevel.Error, Keywords = Keywords.Backup)]
    public void OpenConnectionFail(string id, string targetPath, string databaseName, string exception)
    {
-      // This reports a failed connection but is logged at Informational level, so a listener
-      // filtering on Error level will not see it.
       WriteEvent(7, id, targetPath, databaseName, exception);
    }
 
