@@ -155,14 +155,7 @@ namespace TALDAREN.Data.Stressing
             // If the connection cannot be opened the restore of this table fails.
             if (connection.State != System.Data.ConnectionState.Open)
             {
-                try
-                {
-                    await connection.OpenAsync();
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                await connection.OpenAsync();
             }
 
             // Some engines need integrity checks relaxed before the replayed schema and inserts
