@@ -46,80 +46,86 @@ public class BackupRestoreHelper
         var tempPath = sourceFilePath;
         string? extractPath = null;
         List<RestoreResultItem> items = new List<RestoreResultItem>();
-        if (input == UnPackInput.Zip)
+        try
         {
-            if (!File.Exists(sourceFilePath)) throw new FileNotFoundException(sourceFilePath);
-            // The extension check is case-sensitive, so ".CMSBAK" is rejected.
-            if (Path.GetExtension(sourceFilePath) != ".cmsbak") throw new ArgumentException(Path.GetExtension(sourceFilePath) + " is invalid");
-            // Each restore extracts into a fresh temp folder under the system temp path, which is
-            // deleted when the restore returns.
-            tempPath = extractPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(tempPath);
-            ZipFile.ExtractToDirectory(sourceFilePath, tempPath);
-        }
-        var datadesignFile = Path.Combine(tempPath, "data.design");
-        // An archive made by PackAsync holds data.design inside a "data" subfolder, so the lookup
-        // falls back one level down.
-        if (!File.Exists(datadesignFile))
-        {
-            tempPath = Path.Combine(tempPath, "data");
-            datadesignFile = Path.Combine(tempPath, "data.design");
-        }
+            if (input == UnPackInput.Zip)
+            {
+                if (!File.Exists(sourceFilePath)) throw new FileNotFoundException(sourceFilePath);
+                // The extension check is case-sensitive, so ".CMSBAK" is rejected.
+                if (Path.GetExtension(sourceFilePath) != ".cmsbak") throw new ArgumentException(Path.GetExtension(sourceFilePath) + " is invalid");
+                // Each restore extracts into a fresh temp folder under the system temp path, which is
+                // deleted when the restore returns or throws.
+                tempPath = extractPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(tempPath);
+                ZipFile.ExtractToDirectory(sourceFilePath, tempPath);
+            }
+            var datadesignFile = Path.Combine(tempPath, "data.design");
+            // An archive made by PackAsync holds data.design inside a "data" subfolder, so the lookup
+            // falls back one level down.
+            if (!File.Exists(datadesignFile))
+            {
+                tempPath = Path.Combine(tempPath, "data");
+                datadesignFile = Path.Combine(tempPath, "data.design");
+            }
         
-        var directoryDict = Directory.GetDirectories(tempPath, "*", SearchOption.TopDirectoryOnly).ToDictionary(Path.GetFileName);
+            var directoryDict = Directory.GetDirectories(tempPath, "*", SearchOption.TopDirectoryOnly).ToDictionary(Path.GetFileName);
 
-        var datadesign = File.ReadAllText(datadesignFile);
-        var datadesignModel = JsonSerializer.Deserialize<DataBackupModel>(datadesign);
-        // Only backups stamped "V1" are accepted; anything else, including a missing version,
-        // throws before any data is touched.
-        if (datadesignModel.BackupVersion != "V1") throw new Exception("当前备份数据只能在2.12或更早之前的版本进行还原，请使用新的备份数据");
-        // The project file and the "id" file sit beside the data folder, so both are looked up in
-        // its parent.
-        var projectFilePath = Directory.GetFiles(Path.GetDirectoryName(tempPath), "*.cmsproj", SearchOption.TopDirectoryOnly).FirstOrDefault();
-        var originProjectId = GetOriginProjectId(projectFilePath, Path.GetDirectoryName(tempPath));
-        // A null package list selects the whole-store restore path, with no migration records
-        // applied.
-        if (datadesignModel.IncludePackageIds == null)
-        {
-            items.Add(await this.UnpackFilesAsync(tempPath, serviceProvider));
-        }
-        else
-        {
-            // Only factories named in the backup are used, one per id; the optional filter narrows
-            // them further.
-            List<IBackupPackageFactory> packageFactories = dataPackageFactories.Where(x => datadesignModel.IncludePackageIds.Contains(x.Id)).DistinctBy(x => x.Id).ToList();
-            if (filter != null)
+            var datadesign = File.ReadAllText(datadesignFile);
+            var datadesignModel = JsonSerializer.Deserialize<DataBackupModel>(datadesign);
+            // Only backups stamped "V1" are accepted; anything else, including a missing version,
+            // throws before any data is touched.
+            if (datadesignModel.BackupVersion != "V1") throw new Exception("当前备份数据只能在2.12或更早之前的版本进行还原，请使用新的备份数据");
+            // The project file and the "id" file sit beside the data folder, so both are looked up in
+            // its parent.
+            var projectFilePath = Directory.GetFiles(Path.GetDirectoryName(tempPath), "*.cmsproj", SearchOption.TopDirectoryOnly).FirstOrDefault();
+            var originProjectId = GetOriginProjectId(projectFilePath, Path.GetDirectoryName(tempPath));
+            // A null package list selects the whole-store restore path, with no migration records
+            // applied.
+            if (datadesignModel.IncludePackageIds == null)
             {
-                packageFactories = packageFactories.Where(x => filter.Invoke(x.Id)).ToList();
+                items.Add(await this.UnpackFilesAsync(tempPath, serviceProvider));
             }
-            foreach (var item in packageFactories)
+            else
             {
-                var package = item.CreateDataPackage(new ProjectIdentity(project.Info.Id, project.FilePath), PathInfo.CreateByRoot(tempPath));
-                package.OriginProjectId = originProjectId;
-                package.Project = project;
-                // Packages restore one after another in factory order; an exception stops the rest
-                // and no event is raised.
-                var result = await package.RestoreAsync(serviceProvider, restoreMode);
-                items.Add(result);
-            }
-            if (datadesignModel.MigrationInfos != null && datadesignModel.MigrationInfos.Count > 0)
-            {
-                // Migration records are matched to data providers by provider name; providers
-                // absent from the backup are skipped.
-                foreach (var item in serviceProvider.GetServices<IEFDataProvider>())
+                // Only factories named in the backup are used, one per id; the optional filter narrows
+                // them further.
+                List<IBackupPackageFactory> packageFactories = dataPackageFactories.Where(x => datadesignModel.IncludePackageIds.Contains(x.Id)).DistinctBy(x => x.Id).ToList();
+                if (filter != null)
                 {
-                    var migrationItem = datadesignModel.MigrationInfos.FirstOrDefault(x => x.ProviderName == item.ProviderName);
-                    // Records whose backup could not read them carry no items and are skipped.
-                    if (migrationItem != null && !migrationItem.HasException)
+                    packageFactories = packageFactories.Where(x => filter.Invoke(x.Id)).ToList();
+                }
+                foreach (var item in packageFactories)
+                {
+                    var package = item.CreateDataPackage(new ProjectIdentity(project.Info.Id, project.FilePath), PathInfo.CreateByRoot(tempPath));
+                    package.OriginProjectId = originProjectId;
+                    package.Project = project;
+                    // Packages restore one after another in factory order; an exception stops the rest
+                    // and no event is raised.
+                    var result = await package.RestoreAsync(serviceProvider, restoreMode);
+                    items.Add(result);
+                }
+                if (datadesignModel.MigrationInfos != null && datadesignModel.MigrationInfos.Count > 0)
+                {
+                    // Migration records are matched to data providers by provider name; providers
+                    // absent from the backup are skipped.
+                    foreach (var item in serviceProvider.GetServices<IEFDataProvider>())
                     {
-                        item.Restore(project.Info, migrationItem.Items);
+                        var migrationItem = datadesignModel.MigrationInfos.FirstOrDefault(x => x.ProviderName == item.ProviderName);
+                        // Records whose backup could not read them carry no items and are skipped.
+                        if (migrationItem != null && !migrationItem.HasException)
+                        {
+                            item.Restore(project.Info, migrationItem.Items);
+                        }
                     }
                 }
             }
         }
-        if (extractPath != null)
+        finally
         {
-            Directory.Delete(extractPath, true);
+            if (extractPath != null)
+            {
+                Directory.Delete(extractPath, true);
+            }
         }
         var result1 = new UnpackResult(items);
         Restored?.Invoke(project, sourceFilePath, result1);
@@ -217,99 +223,104 @@ public class BackupRestoreHelper
         var tempPath = Path.Combine(Path.GetTempPath() + Guid.NewGuid().ToString("N"));
         var zipPath = tempPath;
         Directory.CreateDirectory(tempPath);
-        if (hasProjectFile)
+        try
         {
-            File.Copy(project.FilePath, Path.Combine(tempPath, Path.GetFileName(project.FilePath)),true);
-        }
-        // Packages write into a "data" subfolder, while the project file and the "id" file stay at
-        // the archive root.
-        tempPath = Path.Combine(tempPath, "data");
-        var dataFolder = Path.Combine(tempPath, ".data");
-        var structFolder = Path.Combine(tempPath, ".struct");
-        if (!Directory.Exists(dataFolder))
-        {
-            Directory.CreateDirectory(dataFolder);
-        }
+            if (hasProjectFile)
+            {
+                File.Copy(project.FilePath, Path.Combine(tempPath, Path.GetFileName(project.FilePath)),true);
+            }
+            // Packages write into a "data" subfolder, while the project file and the "id" file stay at
+            // the archive root.
+            tempPath = Path.Combine(tempPath, "data");
+            var dataFolder = Path.Combine(tempPath, ".data");
+            var structFolder = Path.Combine(tempPath, ".struct");
+            if (!Directory.Exists(dataFolder))
+            {
+                Directory.CreateDirectory(dataFolder);
+            }
 
-        if (!Directory.Exists(structFolder))
-        {
-            Directory.CreateDirectory(structFolder);
-        }
-        Directory.CreateDirectory(tempPath);
-        List<string> includeIds = new List<string>();
-        foreach (var item in dataPackageFactories)
-        {
-            var include = ids.Contains(item.Id);
-            var backupMode = BackupMode.Default;
-            if(!include)
+            if (!Directory.Exists(structFolder))
             {
-                if (item is InfluxPackageFactory)
+                Directory.CreateDirectory(structFolder);
+            }
+            Directory.CreateDirectory(tempPath);
+            List<string> includeIds = new List<string>();
+            foreach (var item in dataPackageFactories)
+            {
+                var include = ids.Contains(item.Id);
+                var backupMode = BackupMode.Default;
+                if(!include)
                 {
-                    continue;
+                    if (item is InfluxPackageFactory)
+                    {
+                        continue;
+                    }
+                    backupMode = BackupMode.OnlyStruct;
                 }
-                backupMode = BackupMode.OnlyStruct;
+                var bk = item.CreateDataPackage(new ProjectIdentity(project.Info.Id, project.FilePath), new PathInfo(tempPath, dataFolder, structFolder));
+                await bk.BackupAsync(provider, backupMode);
+                // Structure-only packages are still listed here, so a restore will process them too.
+                includeIds.Add(item.Id);
             }
-            var bk = item.CreateDataPackage(new ProjectIdentity(project.Info.Id, project.FilePath), new PathInfo(tempPath, dataFolder, structFolder));
-            await bk.BackupAsync(provider, backupMode);
-            // Structure-only packages are still listed here, so a restore will process them too.
-            includeIds.Add(item.Id);
-        }
-        var config = provider.GetRequiredService<IDataRuntimeConfig>();
-        var datadesignPath = Path.Combine(tempPath, "data.design");
-        File.WriteAllText(Path.Combine(Path.GetDirectoryName(tempPath), "id"), project.Info.Id);
-        List<MigrationInfo> migrationInfos = new List<MigrationInfo>();
-        foreach (var item in provider.GetServices<IEFDataProvider>())
-        {
-            MigrationInfo migrationInfo = new MigrationInfo() { ProviderName = item.ProviderName,TableName=item.EFMigrationTableName };
-            // A failing migration query is logged and flagged rather than aborting the backup.
-            try
+            var config = provider.GetRequiredService<IDataRuntimeConfig>();
+            var datadesignPath = Path.Combine(tempPath, "data.design");
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(tempPath), "id"), project.Info.Id);
+            List<MigrationInfo> migrationInfos = new List<MigrationInfo>();
+            foreach (var item in provider.GetServices<IEFDataProvider>())
             {
-                migrationInfo.Items = item.GetMigrationItems(project.Info);
-            }
-            catch (System.Exception ex)
-            {
-                logger.LogError(ex, "Fail to get provider {provider} table {table} migrations items", item.ProviderName, item.EFMigrationTableName);
-                migrationInfo.HasException = true;
+                MigrationInfo migrationInfo = new MigrationInfo() { ProviderName = item.ProviderName,TableName=item.EFMigrationTableName };
+                // A failing migration query is logged and flagged rather than aborting the backup.
+                try
+                {
+                    migrationInfo.Items = item.GetMigrationItems(project.Info);
+                }
+                catch (System.Exception ex)
+                {
+                    logger.LogError(ex, "Fail to get provider {provider} table {table} migrations items", item.ProviderName, item.EFMigrationTableName);
+                    migrationInfo.HasException = true;
 
+                }
+                migrationInfos.Add(migrationInfo);
             }
-            migrationInfos.Add(migrationInfo);
-        }
-        // The version written here must match the check in UnpackAsync for the backup to be
-        // restorable.
-        var datadesignFile = JsonSerializer.Serialize(new DataBackupModel { DataSourceProviderName = config.EngineCode, IncludePackageIds = includeIds, MigrationInfos = migrationInfos,BackupVersion="V1" });
-        File.WriteAllText(datadesignPath, datadesignFile);
-        if (packMode == PackMode.Zip)
-        {
-            // Archive name is the project name plus a local timestamp, e.g.
-            // Demo_20240105093000.cmsbak; a backup within the same second hits an existing file.
-            var file = Path.Combine(outputPath, $"{project.Name}_{DateTime.Now:yyyyMMddHHmmss}{".cmsbak"}");
-            ZipFile.CreateFromDirectory(zipPath, file, CompressionLevel.Fastest, false);
-            // The temp folder is deleted in both modes once its files are in place.
-            Directory.Delete(zipPath, true);
-            Backuped?.Invoke(project, file, ids);
-            return file;
-        }
-        else if (packMode == PackMode.Copy)
-        {
-            // Copies the temp tree over the output folder, overwriting files with the same names.
-            foreach (var item in Directory.EnumerateFileSystemEntries(zipPath))
+            // The version written here must match the check in UnpackAsync for the backup to be
+            // restorable.
+            var datadesignFile = JsonSerializer.Serialize(new DataBackupModel { DataSourceProviderName = config.EngineCode, IncludePackageIds = includeIds, MigrationInfos = migrationInfos,BackupVersion="V1" });
+            File.WriteAllText(datadesignPath, datadesignFile);
+            if (packMode == PackMode.Zip)
             {
-                if (Directory.Exists(item))
-                {
-                    CopyDirectory(item, Path.Combine(outputPath, Path.GetFileName(item)));
-                }
-                else if (File.Exists(item))
-                {
-                    File.Copy(item, Path.Combine(outputPath, Path.GetFileName(item)), true);
-                }
+                // Archive name is the project name plus a local timestamp, e.g.
+                // Demo_20240105093000.cmsbak; a backup within the same second hits an existing file.
+                var file = Path.Combine(outputPath, $"{project.Name}_{DateTime.Now:yyyyMMddHHmmss}{".cmsbak"}");
+                ZipFile.CreateFromDirectory(zipPath, file, CompressionLevel.Fastest, false);
+                Backuped?.Invoke(project, file, ids);
+                return file;
             }
-            Directory.Delete(zipPath, true);
-            Backuped?.Invoke(project, outputPath, ids);
-            return outputPath;
+            else if (packMode == PackMode.Copy)
+            {
+                // Copies the temp tree over the output folder, overwriting files with the same names.
+                foreach (var item in Directory.EnumerateFileSystemEntries(zipPath))
+                {
+                    if (Directory.Exists(item))
+                    {
+                        CopyDirectory(item, Path.Combine(outputPath, Path.GetFileName(item)));
+                    }
+                    else if (File.Exists(item))
+                    {
+                        File.Copy(item, Path.Combine(outputPath, Path.GetFileName(item)), true);
+                    }
+                }
+                Backuped?.Invoke(project, outputPath, ids);
+                return outputPath;
+            }
+            else
+            {
+                throw new NotSupportedException(packMode.ToString());
+            }
         }
-        else
+        finally
         {
-            throw new NotSupportedException(packMode.ToString());
+            // The temp folder is deleted in both modes, and when the backup throws.
+            Directory.Delete(zipPath, true);
         }
 
     }
