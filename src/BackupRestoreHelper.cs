@@ -59,13 +59,13 @@ public class BackupRestoreHelper
                 Directory.CreateDirectory(tempPath);
                 ZipFile.ExtractToDirectory(sourceFilePath, tempPath);
             }
-            var datadesignFile = Path.Combine(tempPath, "data.design");
+            var datadesignFile = Path.Combine(tempPath, ProjectBackupConsts.BackupDesignFileName);
             // An archive made by PackAsync holds data.design inside a "data" subfolder, so the lookup
             // falls back one level down.
             if (!File.Exists(datadesignFile))
             {
-                tempPath = Path.Combine(tempPath, "data");
-                datadesignFile = Path.Combine(tempPath, "data.design");
+                tempPath = Path.Combine(tempPath, ProjectBackupConsts.BackupFolderName);
+                datadesignFile = Path.Combine(tempPath, ProjectBackupConsts.BackupDesignFileName);
             }
         
             var directoryDict = Directory.GetDirectories(tempPath, "*", SearchOption.TopDirectoryOnly).ToDictionary(Path.GetFileName);
@@ -74,7 +74,7 @@ public class BackupRestoreHelper
             var datadesignModel = JsonSerializer.Deserialize<DataBackupModel>(datadesign);
             // Only backups stamped "V1" are accepted; anything else, including a missing version,
             // throws before any data is touched.
-            if (datadesignModel.BackupVersion != "V1") throw new Exception("当前备份数据只能在2.12或更早之前的版本进行还原，请使用新的备份数据");
+            if (datadesignModel.BackupVersion != DataBackupModel.CurrentBackupVersion) throw new Exception("当前备份数据只能在2.12或更早之前的版本进行还原，请使用新的备份数据");
             // The project file and the "id" file sit beside the data folder, so both are looked up in
             // its parent.
             var projectFilePath = Directory.GetFiles(Path.GetDirectoryName(tempPath), "*.cmsproj", SearchOption.TopDirectoryOnly).FirstOrDefault();
@@ -231,9 +231,9 @@ public class BackupRestoreHelper
             }
             // Packages write into a "data" subfolder, while the project file and the "id" file stay at
             // the archive root.
-            tempPath = Path.Combine(tempPath, "data");
-            var dataFolder = Path.Combine(tempPath, ".data");
-            var structFolder = Path.Combine(tempPath, ".struct");
+            tempPath = Path.Combine(tempPath, ProjectBackupConsts.BackupFolderName);
+            var dataFolder = Path.Combine(tempPath, ProjectBackupConsts.DataFolderName);
+            var structFolder = Path.Combine(tempPath, ProjectBackupConsts.StructFolderName);
             if (!Directory.Exists(dataFolder))
             {
                 Directory.CreateDirectory(dataFolder);
@@ -263,7 +263,7 @@ public class BackupRestoreHelper
                 includeIds.Add(item.Id);
             }
             var config = provider.GetRequiredService<IDataRuntimeConfig>();
-            var datadesignPath = Path.Combine(tempPath, "data.design");
+            var datadesignPath = Path.Combine(tempPath, ProjectBackupConsts.BackupDesignFileName);
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(tempPath), "id"), project.Info.Id);
             List<MigrationInfo> migrationInfos = new List<MigrationInfo>();
             foreach (var item in provider.GetServices<IEFDataProvider>())
@@ -284,7 +284,7 @@ public class BackupRestoreHelper
             }
             // The version written here must match the check in UnpackAsync for the backup to be
             // restorable.
-            var datadesignFile = JsonSerializer.Serialize(new DataBackupModel { DataSourceProviderName = config.EngineCode, IncludePackageIds = includeIds, MigrationInfos = migrationInfos,BackupVersion="V1" });
+            var datadesignFile = JsonSerializer.Serialize(new DataBackupModel { DataSourceProviderName = config.EngineCode, IncludePackageIds = includeIds, MigrationInfos = migrationInfos,BackupVersion=DataBackupModel.CurrentBackupVersion });
             File.WriteAllText(datadesignPath, datadesignFile);
             if (packMode == PackMode.Zip)
             {
@@ -364,7 +364,7 @@ public class BackupRestoreHelper
             var projectResult = await this._projectAccessor.GetProjectAsync(false);
             StressEventSource.Instance.BackupProjectInfo(id, targetPath, projectResult.Name, projectResult.Info.Version, projectResult.Info.Id);
             var fileSets = ProjectSetHelper.GetProjectSets(projectResult.Info.Id);
-            var dataDir = Path.Combine(targetPath, "data");
+            var dataDir = Path.Combine(targetPath, ProjectBackupConsts.BackupFolderName);
             // SQLite sets are copied as whole files; other engines are exported table by table
             // through the schema reader.
             if (_dataRuntimeConfig.EngineCode.IsSqlite())
@@ -394,8 +394,8 @@ public class BackupRestoreHelper
             {
                 Directory.CreateDirectory(dataDir);
                 StressEventSource.Instance.CreatedTempDirectory(id, targetPath, dataDir);
-                var dataFolder = Path.Combine(dataDir, ".data");
-                var structFolder = Path.Combine(dataDir, ".struct");
+                var dataFolder = Path.Combine(dataDir, ProjectBackupConsts.DataFolderName);
+                var structFolder = Path.Combine(dataDir, ProjectBackupConsts.StructFolderName);
                 Directory.CreateDirectory(dataFolder);
                 Directory.CreateDirectory(structFolder);
 
@@ -428,7 +428,7 @@ public class BackupRestoreHelper
             }
 
             var model = new DataBackupModel { DataSourceProviderName = _dataRuntimeConfig.EngineCode, IncludePackageIds = stores?.Select(x => x.Id).ToList() };
-            File.WriteAllText(Path.Combine(targetPath, "data.design"), JsonSerializer.Serialize(model));
+            File.WriteAllText(Path.Combine(targetPath, ProjectBackupConsts.BackupDesignFileName), JsonSerializer.Serialize(model));
             StressEventSource.Instance.EndBackup(id, targetPath, _dataRuntimeConfig.EngineCode);
         }
         catch (Exception ex)
@@ -442,6 +442,6 @@ public class BackupRestoreHelper
     [Obsolete]
     public Task<RestoreResultItem> UnpackFilesAsync(string sourcePath, IServiceProvider serviceProvider)
     {
-        return new FullDataStore("____full____", "full", new PathInfo(sourcePath, sourcePath, sourcePath)).RestoreAsync(serviceProvider);
+        return new FullDataStore(FullDataStore.FullId, "full", new PathInfo(sourcePath, sourcePath, sourcePath)).RestoreAsync(serviceProvider);
     }
 }

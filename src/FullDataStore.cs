@@ -44,7 +44,7 @@ namespace TALDAREN.Data.Stressing
 
 				var strs = ProjectSetHelper.GetProjectSets(project.Info.Id);
 
-				var folder = Path.Combine(PathInfo.RootPath, "data");
+				var folder = Path.Combine(PathInfo.RootPath, ProjectBackupConsts.BackupFolderName);
 				if (KnowsDbCode.IsSqlite(config.EngineCode))
 				{
 					foreach (var conn in strs)
@@ -104,7 +104,7 @@ namespace TALDAREN.Data.Stressing
 				dataBackupModel.DataSourceProviderName = config.EngineCode;
 
 				// data.design records the engine the backup was taken with.
-				File.WriteAllText(Path.Combine(PathInfo.RootPath, "data.design"), JsonSerializer.Serialize(dataBackupModel));
+				File.WriteAllText(Path.Combine(PathInfo.RootPath, ProjectBackupConsts.BackupDesignFileName), JsonSerializer.Serialize(dataBackupModel));
 
 				StressEventSource.Instance.EndBackup(set, PathInfo.RootPath, config.EngineCode);
 			}
@@ -133,7 +133,7 @@ namespace TALDAREN.Data.Stressing
 
 			try
 			{
-				var folder = Path.Combine(PathInfo.RootPath, "data");
+				var folder = Path.Combine(PathInfo.RootPath, ProjectBackupConsts.BackupFolderName);
 
 				// The version is read from the project file next to the backup root; it stays
 				// 9999.9999.9999 when that fails, which is never below 2.4.0.

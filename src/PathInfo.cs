@@ -18,8 +18,8 @@ public readonly struct PathInfo
     /// </summary>
     public static PathInfo CreateByRoot(string root)
     {
-        string dataPath = Path.Combine(root, ".data");
-        string structPath = Path.Combine(root, ".struct");
+        string dataPath = Path.Combine(root, ProjectBackupConsts.DataFolderName);
+        string structPath = Path.Combine(root, ProjectBackupConsts.StructFolderName);
         return new PathInfo(root, dataPath, structPath);
     }
 }

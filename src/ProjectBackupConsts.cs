@@ -10,7 +10,7 @@ internal static class ProjectBackupConsts
     public const string BackupTableMapsEntityFileName = "tablemaps";
 
     /// <summary>
-    /// Must match the subfolder names used by PathInfo.CreateByRoot.
+    /// The subfolder names that PathInfo.CreateByRoot uses.
     /// </summary>
     public const string StructFolderName = ".struct";
     public const string DataFolderName = ".data";
