@@ -290,7 +290,7 @@ public class BackupRestoreHelper
             {
                 // Archive name is the project name plus a local timestamp, e.g.
                 // Demo_20240105093000.cmsbak; a backup within the same second hits an existing file.
-                var file = Path.Combine(outputPath, $"{project.Name}_{DateTime.Now:yyyyMMddHHmmss}{".cmsbak"}");
+                var file = Path.Combine(outputPath, $"{project.Name}_{DateTime.Now:yyyyMMddHHmmss}.cmsbak");
                 ZipFile.CreateFromDirectory(zipPath, file, CompressionLevel.Fastest, false);
                 Backuped?.Invoke(project, file, ids);
                 return file;

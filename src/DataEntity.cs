@@ -25,8 +25,6 @@ public class DataEntity:IDisposable
 
         this.StructStream = structStream;
         this.DataStream = dataStream;
-        this.TableName = tableName;
-        this.DatabaseName = databaseName;
     }
 
     public string Name { get; }

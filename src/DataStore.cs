@@ -385,8 +385,7 @@ namespace TALDAREN.Data.Stressing
             {
                 // Filter names are compared against the lowercased table name, so the list passed
                 // in must already be lowercase.
-                IList<DatabaseTable> list = tables.Where(x => backupDataTableNames.Contains(x.Name.ToLower())).ToList();
-                databaseTables = list;
+                databaseTables = tables.Where(x => backupDataTableNames.Contains(x.Name.ToLower())).ToList();
             }
             else
             {
@@ -418,17 +417,15 @@ namespace TALDAREN.Data.Stressing
                             sw.WriteLine("SET FOREIGN_KEY_CHECKS = 0;");
                         }
 
-                        string dlm = ",";
-                        string columns = string.Join(dlm, tb.Columns.Select(x => methodWraper.Quto(x.Name)));
+                        string columns = string.Join(",", tb.Columns.Select(x => methodWraper.Quto(x.Name)));
 
                         // For tables whose schema owner ends in "_data" and that have an
                         // auto-number column, primary key columns are left out of the select so
                         // restored rows get new keys.
                         if (tb.SchemaOwner.EndsWith("_data", StringComparison.OrdinalIgnoreCase) && tb.HasAutoNumberColumn)
                         {
-                            dlm = ",";
                             var cs = tb.Columns.Where(x => !x.IsPrimaryKey);
-                            columns = string.Join(dlm, cs.Select(x => methodWraper.Quto(x.Name)));
+                            columns = string.Join(",", cs.Select(x => methodWraper.Quto(x.Name)));
                         }
 
                         using (var comm = connection.CreateCommand("SELECT " + columns + " FROM " + methodWraper.Quto(tb.Name)))

@@ -104,7 +104,7 @@ public class InfluxDbBackupRestore(HttpClient client, string org, InfluxDB.Clien
         using var res = await client.GetAsync("/api/v2/orgs");
         using var con = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
 
-        var ret = new List<string>();;
+        var ret = new List<string>();
         foreach (var tokenJson in con.RootElement.GetProperty("orgs").EnumerateArray())
         {
             var id = tokenJson.GetProperty("id").GetString();

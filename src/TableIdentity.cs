@@ -61,9 +61,9 @@ namespace TALDAREN.Data.Stressing
         private bool PrintMembers(StringBuilder builder)
         {
             builder.Append("DatabaseName = ");
-            builder.Append((object?)DatabaseName);
+            builder.Append(DatabaseName);
             builder.Append(", TableName = ");
-            builder.Append((object?)TableName);
+            builder.Append(TableName);
             builder.Append(", BackupMode = ");
             builder.Append(this.BackupMode.ToString());
             return true;
@@ -87,7 +87,7 @@ namespace TALDAREN.Data.Stressing
 
         public override bool Equals(object? obj)
         {
-            return obj is TableIdentity && Equals((TableIdentity)obj);
+            return obj is TableIdentity other && Equals(other);
         }
 
         public bool Equals(TableIdentity other)
