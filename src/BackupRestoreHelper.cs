@@ -127,10 +127,10 @@ public class BackupRestoreHelper
                 Directory.Delete(extractPath, true);
             }
         }
-        var result1 = new UnpackResult(items);
-        Restored?.Invoke(project, sourceFilePath, result1);
+        var unpackResult = new UnpackResult(items);
+        Restored?.Invoke(project, sourceFilePath, unpackResult);
 
-        return result1;
+        return unpackResult;
     }
     /// <summary>
     /// Clears the chosen data sets; ids that match no factory are ignored, and the event still
@@ -257,8 +257,8 @@ public class BackupRestoreHelper
                     }
                     backupMode = BackupMode.OnlyStruct;
                 }
-                var bk = item.CreateDataPackage(new ProjectIdentity(project.Info.Id, project.FilePath), new PathInfo(tempPath, dataFolder, structFolder));
-                await bk.BackupAsync(provider, backupMode);
+                var package = item.CreateDataPackage(new ProjectIdentity(project.Info.Id, project.FilePath), new PathInfo(tempPath, dataFolder, structFolder));
+                await package.BackupAsync(provider, backupMode);
                 // Structure-only packages are still listed here, so a restore will process them too.
                 includeIds.Add(item.Id);
             }
@@ -284,8 +284,8 @@ public class BackupRestoreHelper
             }
             // The version written here must match the check in UnpackAsync for the backup to be
             // restorable.
-            var datadesignFile = JsonSerializer.Serialize(new DataBackupModel { DataSourceProviderName = config.EngineCode, IncludePackageIds = includeIds, MigrationInfos = migrationInfos,BackupVersion=DataBackupModel.CurrentBackupVersion });
-            File.WriteAllText(datadesignPath, datadesignFile);
+            var datadesign = JsonSerializer.Serialize(new DataBackupModel { DataSourceProviderName = config.EngineCode, IncludePackageIds = includeIds, MigrationInfos = migrationInfos,BackupVersion=DataBackupModel.CurrentBackupVersion });
+            File.WriteAllText(datadesignPath, datadesign);
             if (packMode == PackMode.Zip)
             {
                 // Archive name is the project name plus a local timestamp, e.g.

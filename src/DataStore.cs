@@ -81,10 +81,10 @@ namespace TALDAREN.Data.Stressing
         /// </summary>
         public IList<DataStore> FindStores(IReadOnlySet<string> ids)
         {
-            var l = new List<DataStore>();
+            var found = new List<DataStore>();
             if (ids.Contains(this.Id))
             {
-                l.Add(this);
+                found.Add(this);
             }
 
             if (this.Children != null)
@@ -92,11 +92,11 @@ namespace TALDAREN.Data.Stressing
                 foreach (var item in this.Children)
                 {
                     var stores = item.FindStores(ids);
-                    l.AddRange(stores);
+                    found.AddRange(stores);
                 }
             }
 
-            return l;
+            return found;
         }
     }
     public class DataStoreGroup : DataStore
@@ -136,12 +136,12 @@ namespace TALDAREN.Data.Stressing
             foreach (var item in by)
             {
                 await ChangeDatabaseAsync(connection, item.Key);
-                foreach (var item2 in item)
+                foreach (var table in item)
                 {
                     IMethodWrapper methodWrapper = config.GetMethodWrapper();
-                    var dropSql = "DELETE FROM " + methodWrapper.Quto(item2.TableName) + ";";
-                    logger.LogInformation("Executing sql {sql}", dropSql);
-                    await connection.ExecuteAsync(dropSql, null, dbTransaction);
+                    var deleteSql = "DELETE FROM " + methodWrapper.Quto(table.TableName) + ";";
+                    logger.LogInformation("Executing sql {sql}", deleteSql);
+                    await connection.ExecuteAsync(deleteSql, null, dbTransaction);
                 }
             }
         }
@@ -150,7 +150,7 @@ namespace TALDAREN.Data.Stressing
         {
         }
 
-        public static async Task RestoreAsync(string tableName, Stream structStream, Stream dataStream, System.Data.Common.DbConnection connection, IDataRuntimeConfig _dataRuntimeConfig, ILogger logger, bool onlyStruct = false)
+        public static async Task RestoreAsync(string tableName, Stream structStream, Stream dataStream, System.Data.Common.DbConnection connection, IDataRuntimeConfig dataRuntimeConfig, ILogger logger, bool onlyStruct = false)
         {
             // If the connection cannot be opened the restore of this table fails.
             if (connection.State != System.Data.ConnectionState.Open)
@@ -160,41 +160,41 @@ namespace TALDAREN.Data.Stressing
 
             // Some engines need integrity checks relaxed before the replayed schema and inserts
             // run; an empty result means nothing needs to run for this SQL type.
-            var sql = TableDataStore.GetIgnoreCheck(_dataRuntimeConfig.CurrentIntangible.Get<SqlType, int>());
+            var sql = TableDataStore.GetIgnoreCheck(dataRuntimeConfig.CurrentIntangible.Get<SqlType, int>());
             if (!string.IsNullOrEmpty(sql))
             {
                 await connection.ExecuteAsync(sql);
             }
 
-            IMethodWrapper methodWraper = _dataRuntimeConfig.GetMethodWrapper();
+            IMethodWrapper methodWrapper = dataRuntimeConfig.GetMethodWrapper();
 
             if (structStream != null && structStream.CanRead)
             {
                 structStream.Seek(0, SeekOrigin.Begin);
 
                 StreamReader sr = new StreamReader(structStream);
-                string[] stuffs = sr.ReadToEnd().Split(Environment.NewLine);
+                string[] lines = sr.ReadToEnd().Split(Environment.NewLine);
 
-                List<string> comms = new List<string>();
-                bool igoreExtra = false;
+                List<string> statements = new List<string>();
+                bool ignoreExtra = false;
                 // SQL Server extended-property blocks are dropped whole: from the EXEC line up to
                 // the next empty line, every line is skipped.
-                foreach (var item in stuffs)
+                foreach (var item in lines)
                 {
                     if (item.StartsWith("EXEC sys.sp_addextendedproperty"))
                     {
-                        igoreExtra = true;
+                        ignoreExtra = true;
                         continue;
                     }
                     else
                     {
-                        if (string.IsNullOrEmpty(item) && igoreExtra)
+                        if (string.IsNullOrEmpty(item) && ignoreExtra)
                         {
-                            igoreExtra = false;
+                            ignoreExtra = false;
                         }
                     }
 
-                    if (igoreExtra)
+                    if (ignoreExtra)
                     {
                         continue;
                     }
@@ -212,29 +212,29 @@ namespace TALDAREN.Data.Stressing
                         continue;
                     }
 
-                    comms.Add(item);
+                    statements.Add(item);
                 }
 
                 // The remaining schema lines are sent as one command with a 300 second timeout, so
                 // the drop, sequence drops and create in a struct file run together.
-                string ss = string.Join(Environment.NewLine, comms);
-                await ExecuteNonQueryAsync(connection, ss, 300, true, logger);
+                string script = string.Join(Environment.NewLine, statements);
+                await ExecuteNonQueryAsync(connection, script, 300, true, logger);
             }
 
             if (!onlyStruct)
             {
                 // Rows are deleted, not the table dropped, so the freshly created or existing
                 // structure stays and the data script can be replayed into it.
-                string dropSql = "DELETE FROM " + methodWraper.Quto(tableName);
-                logger.LogInformation("Droping table with {sql}", dropSql);
+                string deleteSql = "DELETE FROM " + methodWrapper.Quto(tableName);
+                logger.LogInformation("Droping table with {sql}", deleteSql);
                 try
                 {
-                    await connection.ExecuteNonQueryAsync(dropSql, null, 60000);
+                    await connection.ExecuteNonQueryAsync(deleteSql, null, 60000);
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine(e.ToString());
-                    logger.LogInformation(e, "Fail droping table with {sql}", dropSql);
+                    logger.LogInformation(e, "Fail droping table with {sql}", deleteSql);
                 }
                 if (dataStream != null && dataStream.CanRead)
                 {
@@ -286,7 +286,7 @@ namespace TALDAREN.Data.Stressing
             StressEventSource.Instance.WritedDrop(id, dbDir, database, table.Name);
         }
 
-        private static async Task WriteDataAsync(string id, StreamWriter writer, DatabaseTable table, System.Data.Common.DbConnection connection, SqlType sqlType, IMethodWrapper methodWraper, string dbDir)
+        private static async Task WriteDataAsync(string id, StreamWriter writer, DatabaseTable table, System.Data.Common.DbConnection connection, SqlType sqlType, IMethodWrapper methodWrapper, string dbDir)
         {
             StressEventSource.Instance.WritingBackup(id, dbDir, connection.Database, table.Name);
             writer.WriteLine("-- " + table.Name);
@@ -306,11 +306,11 @@ namespace TALDAREN.Data.Stressing
                 writer.WriteLine("SET FOREIGN_KEY_CHECKS = 0;");
             }
 
-            using (var comm = connection.CreateCommand("SELECT * FROM " + methodWraper.Quto(table.Name)))
+            using (var comm = connection.CreateCommand("SELECT * FROM " + methodWrapper.Quto(table.Name)))
             using (var reader = await comm.ExecuteReaderAsync())
             {
                 // Rows are written as insert statements in batches of 20 rows per statement.
-                ReaderBackup<string> backup = new DirectDelegateSQLBackup(methodWraper, table.Name, writer) { BulkSize = 20 };
+                ReaderBackup<string> backup = new DirectDelegateSQLBackup(methodWrapper, table.Name, writer) { BulkSize = 20 };
                 await backup.ConvertAsync(reader);
             }
 
@@ -329,14 +329,14 @@ namespace TALDAREN.Data.Stressing
 
         internal static async Task BackupAsync(string id, PathInfo pathInfo, IList<DatabaseTable> tables, System.Data.Common.DbConnection connection, IDataRuntimeConfig dataRuntimeConfig, List<string> backupDataTableNames = null, ILogger logger = null)
         {
-            IMethodWrapper methodWraper = dataRuntimeConfig.GetMethodWrapper();
+            IMethodWrapper methodWrapper = dataRuntimeConfig.GetMethodWrapper();
             var sqlType = dataRuntimeConfig.CurrentIntangible.Get<SqlType, int>();
             DdlGeneratorFactory ddl = new DdlGeneratorFactory(sqlType);
             var adapter = dataRuntimeConfig.CurrentIntangible.Get<ISQLDatabaseCreateAdapter, int>();
 
             // PostgreSQL sequences are collected once so each table's struct script can drop the
             // sequences named after its columns (table_column_seq) before recreating it.
-            List<string> sequenes = new List<string>();
+            List<string> sequences = new List<string>();
             if (sqlType == SqlType.PostgreSql)
             {
                 using (var sq = connection.CreateCommand("SELECT sequencename FROM pg_sequences;"))
@@ -344,7 +344,7 @@ namespace TALDAREN.Data.Stressing
                 {
                     while (reader.Read())
                     {
-                        sequenes.Add(reader.GetString(0));
+                        sequences.Add(reader.GetString(0));
                     }
                 }
             }
@@ -366,9 +366,9 @@ namespace TALDAREN.Data.Stressing
                         tableGenerator.IncludeSchema = false;
                         structWriter.WriteLine("-- Drop table " + tb.Name);
                         structWriter.WriteLine(adapter.GenericDropTableIfExistsSql(tb.Name));
-                        foreach (var sequene in sequenes.Where(sequene => tb.Columns.Any(x => string.Equals(sequene, tb.Name + "_" + x.Name + "_seq", StringComparison.OrdinalIgnoreCase))).ToList())
+                        foreach (var sequence in sequences.Where(sequence => tb.Columns.Any(x => string.Equals(sequence, tb.Name + "_" + x.Name + "_seq", StringComparison.OrdinalIgnoreCase))).ToList())
                         {
-                            structWriter.WriteLine("DROP SEQUENCE IF EXISTS \"" + sequene + "\";");
+                            structWriter.WriteLine("DROP SEQUENCE IF EXISTS \"" + sequence + "\";");
                         }
                         structWriter.WriteLine(tableGenerator.Write());
                         StressEventSource.Instance.WritedDrop(id, pathInfo.StructPath, connection.Database, tb.Name);
@@ -417,7 +417,7 @@ namespace TALDAREN.Data.Stressing
                             sw.WriteLine("SET FOREIGN_KEY_CHECKS = 0;");
                         }
 
-                        string columns = string.Join(",", tb.Columns.Select(x => methodWraper.Quto(x.Name)));
+                        string columns = string.Join(",", tb.Columns.Select(x => methodWrapper.Quto(x.Name)));
 
                         // For tables whose schema owner ends in "_data" and that have an
                         // auto-number column, primary key columns are left out of the select so
@@ -425,13 +425,13 @@ namespace TALDAREN.Data.Stressing
                         if (tb.SchemaOwner.EndsWith("_data", StringComparison.OrdinalIgnoreCase) && tb.HasAutoNumberColumn)
                         {
                             var cs = tb.Columns.Where(x => !x.IsPrimaryKey);
-                            columns = string.Join(",", cs.Select(x => methodWraper.Quto(x.Name)));
+                            columns = string.Join(",", cs.Select(x => methodWrapper.Quto(x.Name)));
                         }
 
-                        using (var comm = connection.CreateCommand("SELECT " + columns + " FROM " + methodWraper.Quto(tb.Name)))
+                        using (var comm = connection.CreateCommand("SELECT " + columns + " FROM " + methodWrapper.Quto(tb.Name)))
                         using (var reader = await comm.ExecuteReaderAsync())
                         {
-                            ReaderBackup<string> backup = new DirectDelegateSQLBackup(methodWraper, tb.Name, sw)
+                            ReaderBackup<string> backup = new DirectDelegateSQLBackup(methodWrapper, tb.Name, sw)
                             {
                                 BulkSize = 20
                             };

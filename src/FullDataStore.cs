@@ -42,15 +42,15 @@ namespace TALDAREN.Data.Stressing
 				var project = await projectAccessor.GetProjectAsync(false);
 				StressEventSource.Instance.BackupProjectInfo(set, PathInfo.RootPath, project.Name, project.Info.Version, project.Info.Id);
 
-				var strs = ProjectSetHelper.GetProjectSets(project.Info.Id);
+				var databases = ProjectSetHelper.GetProjectSets(project.Info.Id);
 
 				var folder = Path.Combine(PathInfo.RootPath, ProjectBackupConsts.BackupFolderName);
 				if (KnowsDbCode.IsSqlite(config.EngineCode))
 				{
-					foreach (var conn in strs)
+					foreach (var database in databases)
 					{
-						var path = config.GetCurrentProvider().GetFilePath(conn);
-						var newFile = Path.Combine(PathInfo.RootPath, conn);
+						var path = config.GetCurrentProvider().GetFilePath(database);
+						var newFile = Path.Combine(PathInfo.RootPath, database);
 						StressEventSource.Instance.SqliteCoping(set, PathInfo.RootPath, path, newFile);
 						try
 						{
@@ -68,7 +68,7 @@ namespace TALDAREN.Data.Stressing
 				{
 					Directory.CreateDirectory(folder);
 					StressEventSource.Instance.CreatedTempDirectory(set, PathInfo.RootPath, folder);
-					foreach (var item in strs)
+					foreach (var item in databases)
 					{
 						// The folder name is the second '_'-separated part of the database name,
 						// so every name needs at least one '_'.
@@ -124,7 +124,7 @@ namespace TALDAREN.Data.Stressing
 		{
 			var project = await provider.GetRequiredService<IProjectAccessor>().GetProjectAsync(false);
 
-			var strs = ProjectSetHelper.GetProjectSets(project.Info.Id);
+			var databases = ProjectSetHelper.GetProjectSets(project.Info.Id);
 			var config = provider.GetRequiredService<IDataRuntimeConfig>();
 			var logger = provider.GetRequiredService<ILogger<FullDataStore>>();
 
@@ -171,7 +171,7 @@ namespace TALDAREN.Data.Stressing
 				// A database that cannot be opened is skipped, and the result then reports failure.
 				var openFailed = false;
 
-				foreach (var item in strs)
+				foreach (var item in databases)
 				{
 					// Plugin data (a .struct.sql beside a _project database) is rejected for
 					// versions before 2.4.0, and this check runs before anything is dropped.
@@ -186,7 +186,7 @@ namespace TALDAREN.Data.Stressing
 				{
 					await conn.OpenAsync();
 
-					foreach (var item in strs)
+					foreach (var item in databases)
 					{
 						// Drop failures are only logged, so a database that does not exist yet
 						// does not stop the restore.
@@ -204,7 +204,7 @@ namespace TALDAREN.Data.Stressing
 					}
 				}
 
-				foreach (var item in strs)
+				foreach (var item in databases)
 				{
 					// Create runs on a server-level connection because the database may not exist
 					// until it has been created.
@@ -237,19 +237,19 @@ namespace TALDAREN.Data.Stressing
 							continue;
 						}
 						var dir = Path.Combine(folder, item.Split('_')[1]);
-						var struckFile = Path.Combine(dir, ".struct.sql");
+						var structFile = Path.Combine(dir, ".struct.sql");
 						var dataPath = Path.Combine(dir, ".data.sql");
 
-						var hasStruct = System.IO.File.Exists(struckFile);
+						var hasStruct = System.IO.File.Exists(structFile);
 						StressEventSource.Instance.RestoreStructState(set, PathInfo.RootPath, project.Info.Id, item, hasStruct);
 						if (hasStruct)
 						{
 							try
 							{
-								var struct_sql = System.IO.File.ReadAllText(struckFile);
+								var structSql = System.IO.File.ReadAllText(structFile);
 								// Schema runs before the table deletes so that the tables exist to
 								// be cleared and reloaded.
-								await DataStoreHelper.ExecuteNonQueryAsync(conn, struct_sql, 300, true, logger);
+								await DataStoreHelper.ExecuteNonQueryAsync(conn, structSql, 300, true, logger);
 							}
 							catch (Exception err)
 							{

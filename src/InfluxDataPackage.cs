@@ -71,9 +71,9 @@ namespace TALDAREN.Data.Stressing
 		{
 			using (var scope = ServiceScopeFactory.CreateScope())
 			{
-				using (var res = GetOperator(scope.ServiceProvider))
+				using (var influx = GetOperator(scope.ServiceProvider))
 				{
-					using (var result = await res.BackupAsync())
+					using (var result = await influx.BackupAsync())
 					{
 						await result.SaveToFolderAsync(GetPath(), ProjectId);
 					}
@@ -91,9 +91,9 @@ namespace TALDAREN.Data.Stressing
 			{
 				using (var scope = ServiceScopeFactory.CreateScope())
 				{
-					using (var res = GetOperator(scope.ServiceProvider))
+					using (var influx = GetOperator(scope.ServiceProvider))
 					{
-						await res.DeleteAsync(ProjectId);
+						await influx.DeleteAsync(ProjectId);
 					}
 				}
 			}
@@ -114,31 +114,31 @@ namespace TALDAREN.Data.Stressing
 
 			using (var scope = ServiceScopeFactory.CreateScope())
 			{
-				using (var res = GetOperator(scope.ServiceProvider))
+				using (var influx = GetOperator(scope.ServiceProvider))
 				{
 					var logger = scope.ServiceProvider.GetRequiredService<ILogger<InfluxDataPackage>>();
 					// A temporary bucket is the project id plus four random hex characters.
-					string newBk = ProjectId + Guid.NewGuid().ToString("N").Substring(0, 4);
+					string tempBucket = ProjectId + Guid.NewGuid().ToString("N").Substring(0, 4);
 					var liveDeleted = false;
 
 					try
 					{
-						var oldBucket = await res.GetBucketAsync(ProjectId);
+						var oldBucket = await influx.GetBucketAsync(ProjectId);
 
 						if (oldBucket == null)
 						{
 							logger.LogInformation("Not found bucket");
-							await res.RestoreAsync(GetPath(), ProjectId);
+							await influx.RestoreAsync(GetPath(), ProjectId);
 						}
 						else
 						{
 							logger.LogInformation("Found bucket {id}", oldBucket.Id);
 							// Restores into the temporary bucket first, so the live bucket is
 							// deleted and replaced only after the restore has worked.
-							await res.RestoreAsync(GetPath(), ProjectId, null, newBk);
-							await res.DeleteAsync(ProjectId);
+							await influx.RestoreAsync(GetPath(), ProjectId, null, tempBucket);
+							await influx.DeleteAsync(ProjectId);
 							liveDeleted = true;
-							await res.RenameAsync(newBk, ProjectId);
+							await influx.RenameAsync(tempBucket, ProjectId);
 						}
 
 						return new RestoreResultItem
@@ -165,12 +165,12 @@ namespace TALDAREN.Data.Stressing
 							// logged, so the result is still returned.
 							if (!liveDeleted)
 							{
-								await res.DeleteAsync(newBk);
+								await influx.DeleteAsync(tempBucket);
 							}
 						}
 						catch (Exception err2)
 						{
-							logger.LogError(err2, "Fail to delete bucket {bucket}", newBk);
+							logger.LogError(err2, "Fail to delete bucket {bucket}", tempBucket);
 						}
 
 						return new RestoreResultItem

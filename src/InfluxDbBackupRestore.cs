@@ -105,9 +105,9 @@ public class InfluxDbBackupRestore(HttpClient client, string org, InfluxDB.Clien
         using var con = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
 
         var ret = new List<string>();
-        foreach (var tokenJson in con.RootElement.GetProperty("orgs").EnumerateArray())
+        foreach (var orgJson in con.RootElement.GetProperty("orgs").EnumerateArray())
         {
-            var id = tokenJson.GetProperty("id").GetString();
+            var id = orgJson.GetProperty("id").GetString();
             ret.Add(id!);
         }
 

@@ -139,9 +139,9 @@ public class TableDataStore : DataPackage
                                     {
                                         columns = "(" + string.Join(",", cols.Select(x => wrapper.Quto(x))) + ")";
                                     }
-                                    foreach (var item1 in datas)
+                                    foreach (var row in datas)
                                     {
-                                        var insertParameters = CreateRowParameters(item1, sqlType, true, out var placeholders);
+                                        var insertParameters = CreateRowParameters(row, sqlType, true, out var placeholders);
                                         var insertSql = $"INSERT INTO {wrapper.Quto(table.TableName)}{columns} VALUES({placeholders})";
                                         Logger.LogInformation("Executing addintion datas {sql}", insertSql);
                                         await connection.ExecuteAsync(insertSql, insertParameters, transaction: trans, commandTimeout: 0);
@@ -188,13 +188,13 @@ public class TableDataStore : DataPackage
         var adapter = config.GetCurrentProvider().GetDatabaseCreateAdapter();
         var wrapper = config.GetMethodWrapper();
         var sqlType = config.Get<SqlType>();
-        var tableIdReferFile = File.ReadAllText(Path.Combine(this.PathInfo.RootPath, Id + ".tablemaps"));
+        var tableMapsJson = File.ReadAllText(Path.Combine(this.PathInfo.RootPath, Id + ".tablemaps"));
         RestoreResultItem res = new RestoreResultItem()
         {
             Id = Id
         };
-        var tableIdRefer = JsonSerializer.Deserialize<TableMapsEntityDesc>(tableIdReferFile);
-        foreach (var item in tableIdRefer.TableIdentities)
+        var tableMaps = JsonSerializer.Deserialize<TableMapsEntityDesc>(tableMapsJson);
+        foreach (var item in tableMaps.TableIdentities)
         {
             var resultItem = new RestoreTablesOperator();
             resultItem.Database = item.Key;
@@ -401,9 +401,9 @@ public class TableDataStore : DataPackage
                                         {
                                             columns = "(" + string.Join(",", cols.Select(x => wrapper.Quto(x))) + ")";
                                         }
-                                        foreach (var item1 in datas)
+                                        foreach (var row in datas)
                                         {
-                                            var additionParameters = CreateRowParameters(item1, sqlType, true, out var additionPlaceholders);
+                                            var additionParameters = CreateRowParameters(row, sqlType, true, out var additionPlaceholders);
                                             var sql = $"INSERT INTO {wrapper.Quto(tb.Table.Name)}{columns} VALUES({additionPlaceholders})";
                                             Logger.LogInformation("Executing addintion datas {sql}", sql);
                                             try
