@@ -173,7 +173,7 @@ partial class StressEventSource : EventSource
    [Event(103, Level = EventLevel.Warning, Keywords = Keywords.Restore)]
    public void RestoreVersionLowThan240(string id, string sourcePath, string projectId, string version)
    {
-      // This is logged at Warning level, so it lets the restore go on rather than stopping it.
+      // This is logged at Warning level, though the restore throws right after it and stops.
       WriteEvent(103, id, sourcePath, projectId, version);
    }
 
