@@ -12,11 +12,11 @@ using Xunit;
 
 namespace TALDAREN.Data.Stressing.Tests;
 
-/// <summary>One test for each job of ../shared/JOBS.md, through the code as the example joins it.</summary>
+/// <summary>One test for each job the library does, through the code as the example joins it.</summary>
 public class JobTests
 {
     [Theory, InlineData("mysql"), InlineData("postgresql")]
-    public async Task Job1_Backup_ArchiveHoldsEveryPackage_DataOfTheChosen(string engine)
+    public async Task Backup_ArchiveHoldsEveryPackage_DataOfTheChosen(string engine)
     {
         using var p = new TestProject(engine);
         string? backuped = null;
@@ -50,7 +50,7 @@ public class JobTests
             .Order(StringComparer.Ordinal).ToList();
 
     [Fact]
-    public async Task Job2_Backup_IntoFolder()
+    public async Task Backup_IntoFolder()
     {
         using var p = new TestProject("mysql");
         var target = Path.Combine(p.Dir, "out");
@@ -61,7 +61,7 @@ public class JobTests
     }
 
     [Theory, InlineData("mysql"), InlineData("postgresql")]
-    public async Task Job3_Restore_FromArchive_BringsChangedRowsBack(string engine)
+    public async Task Restore_FromArchive_BringsChangedRowsBack(string engine)
     {
         using var p = new TestProject(engine);
         // Its name begins that of users, whose PostgreSQL sequence is users_id_seq.
@@ -89,7 +89,7 @@ public class JobTests
     }
 
     [Theory, InlineData("mysql"), InlineData("postgresql")]
-    public async Task Job4_Clear_EmptiesTheChosenSetsOnly(string engine)
+    public async Task Clear_EmptiesTheChosenSetsOnly(string engine)
     {
         using var p = new TestProject(engine);
         IEnumerable<string>? cleaned = null;
@@ -109,7 +109,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job5_Unit_PacksUnpacksAndCleans()
+    public async Task Unit_PacksUnpacksAndCleans()
     {
         using var p = new TestProject("mysql");
         var unit = p.Provider.GetRequiredService<DataProjectWrapperFileUnit>();
@@ -126,7 +126,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job6_InfluxBucket_BackedUpRestoredThroughSwapAndCleared()
+    public async Task InfluxBucket_BackedUpRestoredThroughSwapAndCleared()
     {
         var port = FreePort();
         await using var server = InfluxDbStandIn.Server.Build(port, "taldaren", "token");
@@ -190,7 +190,7 @@ public class JobTests
     }
 
     [Theory, InlineData("mysql"), InlineData("postgresql")]
-    public async Task Job7_MigrationHistory_ReadAtBackup_WrittenBackAtRestore(string engine)
+    public async Task MigrationHistory_ReadAtBackup_WrittenBackAtRestore(string engine)
     {
         using var p = new TestProject(engine);
         var history = p.Q(ExampleHost.EFMigrationTableName);
@@ -202,7 +202,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job8_WholeStoreBackup_CopiesSqliteFiles()
+    public async Task WholeStoreBackup_CopiesSqliteFiles()
     {
         using var p = new TestProject("sqlite");
         foreach (var set in ProjectSetHelper.GetProjectSets(p.Id))
@@ -216,7 +216,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job8_WholeStoreBackup_WritesTableScriptsOnAServerEngine()
+    public async Task WholeStoreBackup_WritesTableScriptsOnAServerEngine()
     {
         using var p = new TestProject("mysql");
         await p.Helper.PackFilesAsync(p.Dir, new List<DataPackage>());
@@ -225,7 +225,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job9_WholeStoreRestore_RecreatesEachDatabaseFromItsScripts()
+    public async Task WholeStoreRestore_RecreatesEachDatabaseFromItsScripts()
     {
         using var p = new TestProject("mysql");
         var root = Path.Combine(p.Dir, "bk");
@@ -243,7 +243,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_FilingAndAggregateIds_ReadFromASqliteProject()
+    public void FilingAndAggregateIds_ReadFromASqliteProject()
     {
         var file = Path.GetTempFileName();
         using (var connection = new SqliteConnection($"Data Source={file};Pooling=false"))
@@ -277,7 +277,7 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job11_BackupEvents_SeenByAListener()
+    public async Task BackupEvents_SeenByAListener()
     {
         using var p = new TestProject("sqlite");
         foreach (var set in ProjectSetHelper.GetProjectSets(p.Id))
@@ -291,7 +291,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job12_StoreTree_Trimmed_Searched_Cleaned()
+    public void StoreTree_Trimmed_Searched_Cleaned()
     {
         var leaf = new DataStore("log", "Log");
         var group = new DataStoreGroup("runtime", "Runtime", DataTypes.Runtime).AddStore(leaf).AddStore(new DataStore("curve", "Curve"));
